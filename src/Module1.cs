@@ -5,8 +5,12 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Threading;
+using System.Windows;
 using ManagedWPFTypography;
 using b;
+using TextDirection = System.Windows.FlowDirection;
+using FontVariant = System.Windows.FontVariants;
+using FontCapital = System.Windows.FontCapitals;
 
 internal unsafe partial class Module1
 {
@@ -64,133 +68,48 @@ internal unsafe partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     public static unsafe extern void* EncodePointer([In] void* Ptr);
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ThrowLengthError([In] sbyte* p0);
+    internal static unsafe void* @new([In] uint p0)
+    {
+        return Marshal.AllocHGlobal(new IntPtr(p0)).ToPointer();
+    }
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void ThrowOutOfRange([In] sbyte* p0);
+    internal static unsafe void* memmove([Out] void* p0, [In] void* p1, [In] uint p2)
+    {
+        // Buffer.MemoryCopy copies overlapping ranges correctly, as memmove must.
+        Buffer.MemoryCopy(p1, p0, p2, p2);
+        return p0;
+    }
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void __CxxUnregisterExceptionObject([In] void* p0, [In] int p1);
+    internal static unsafe void FreeArray([In] void* p0)
+    {
+        Marshal.FreeHGlobal(new IntPtr(p0));
+    }
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern int __CxxQueryExceptionSize();
+    internal static unsafe void delete([Out] void* p0)
+    {
+        Marshal.FreeHGlobal(new IntPtr(p0));
+    }
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int __CxxDetectRethrow([In] void* p0);
+    internal static unsafe void OrphanAll([In][Out] std._Container_base0* p0)
+    {
+        // The glyph-run list tracks no iterators, so there is nothing to detach.
+    }
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int __CxxRegisterExceptionObject([In] void* p0, [In] void* p1);
+    internal static unsafe void* AllocateArray([In] uint p0)
+    {
+        return Marshal.AllocHGlobal(new IntPtr(p0)).ToPointer();
+    }
 
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int __CxxExceptionFilter([In] void* p0, [In] void* p1, [In] int p2, [In] void* p3);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void* @new([In] uint p0);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe std.exception* ConstructException([Out] std.exception* p0, [In] std.exception* p1);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void _CxxThrowException([In] void* p0, [In][Out] _s__ThrowInfo* p1);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void* memmove([Out] void* p0, [In] void* p1, [In] uint p2);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void FreeArray([In] void* p0);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void delete([Out] void* p0);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void DestroyException([In] std.exception* p0);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe std.exception* ConstructException([Out] std.exception* p0, [In] sbyte** p1);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void OrphanAll([In][Out] std._Container_base0* p0);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void* AllocateArray([In] uint p0);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int WideCharToMultiByte([In] uint p0, [In] uint p1, [In] char* p2, [In] int p3, [In] sbyte* p4, [In] int p5, [In] sbyte* p6, [In][Out] int* p7);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void DeleteCriticalSection([Out] _RTL_CRITICAL_SECTION* p0);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe void* _getFiberPtrId();
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern void _amsg_exit([In] int p0);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern void __security_init_cookie();
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern void Sleep([In] uint p0);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [DllImport("msvcrt", EntryPoint = "_cexit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
     internal static extern void _cexit();
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern unsafe int __FrameUnwindFilter([In] _EXCEPTION_POINTERS* p0);
-
-    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    internal static extern void terminate();
 
     /// <summary>
     /// Writes only when the value differs, so setting the same direction again leaves the field
@@ -833,7 +752,7 @@ internal unsafe partial class Module1
     {
         if (8u <= (uint)(*(int*)((nint)t + 20)))
         {
-            delete((void*)*(int*)t);
+            delete((void*)*(nint*)t);
         }
 
         *(int*)((nint)t + 20) = 7;
@@ -959,7 +878,7 @@ internal unsafe partial class Module1
         char* ptr;
         if (8u <= (uint)(*(int*)((nint)t + 20)))
         {
-            ptr = (char*)*(int*)t;
+            ptr = (char*)*(nint*)t;
         }
         else
         {
@@ -984,7 +903,7 @@ internal unsafe partial class Module1
             uint num = (uint)(*(int*)((nint)t + 20));
             if (8u <= num)
             {
-                ptr = (char*)*(int*)t;
+                ptr = (char*)*(nint*)t;
             }
             else
             {
@@ -996,7 +915,7 @@ internal unsafe partial class Module1
                 char* ptr2;
                 if (8u <= num)
                 {
-                    ptr2 = (char*)*(int*)t;
+                    ptr2 = (char*)*(nint*)t;
                 }
                 else
                 {
@@ -1011,6 +930,43 @@ internal unsafe partial class Module1
         }
 
         return false;
+    }
+
+    /// <summary>
+    /// Returns the characters by the capacity rule of ResetStringBuffer: the heap buffer from a
+    /// capacity of 8, the inline buffer below it.
+    /// </summary>
+    internal unsafe static char* GetStringBuffer(std.NativeString* t)
+    {
+        if (8u <= (uint)(*(int*)((nint)t + 20)))
+        {
+            return (char*)*(nint*)t;
+        }
+
+        return (char*)t;
+    }
+
+    /// <summary>
+    /// Stores exactly count characters of text. Past the capacity a heap buffer of count + 1
+    /// characters replaces the old one. Text that lies inside the string's own characters is moved
+    /// within the buffer and takes no new buffer.
+    /// </summary>
+    internal unsafe static void oo(std.NativeString* t, char* text, uint count)
+    {
+        if (!IsPointerInString(t, text) && (uint)(*(int*)((nint)t + 20)) < count)
+        {
+            void* ptr = @new((count + 1) * 2);
+            if (8u <= (uint)(*(int*)((nint)t + 20)))
+            {
+                delete((void*)*(nint*)t);
+            }
+
+            *(nint*)t = (nint)ptr;
+            *(int*)((nint)t + 20) = (int)count;
+        }
+
+        memmove(GetStringBuffer(t), text, count * 2);
+        ResizeStringBuffer(t, count);
     }
 
     internal unsafe static void SetGlyphRunIndex(GlyphRun* t, uint index)
@@ -1193,6 +1149,28 @@ internal unsafe partial class Module1
         }
 
         *(int*)((nint)t + 4) = *(int*)((nint)t + 4) + 4;
+    }
+
+    /// <summary>
+    /// Grows the storage so that count more entries fit, at least doubling it. The entries move to
+    /// the new block and begin, end and capacity end are set on it.
+    /// </summary>
+    internal unsafe static void pu(std.GlyphRunList* t, uint count)
+    {
+        uint size = (uint)(*(int*)((nint)t + 4) - *(int*)t) >> 2;
+        uint capacity = (uint)(*(int*)((nint)t + 8) - *(int*)t) >> 2;
+        uint newCapacity = capacity * 2;
+        if (newCapacity < size + count)
+        {
+            newCapacity = size + count;
+        }
+
+        GlyphRun** ptr = (GlyphRun**)AllocateArray(newCapacity * 4);
+        CopyGlyphRunRange(t, (GlyphRun**)*(int*)t, (GlyphRun**)*(int*)((nint)t + 4), ptr);
+        DeallocateGlyphRuns((std.NativeCopyTraits*)t, (GlyphRun**)*(int*)t, capacity);
+        *(int*)t = (int)ptr;
+        *(int*)((nint)t + 4) = (int)ptr + (int)(size * 4);
+        *(int*)((nint)t + 8) = (int)ptr + (int)(newCapacity * 4);
     }
 
     internal unsafe static void DeallocateGlyphRuns(std.NativeCopyTraits* t, GlyphRun** _Ptr, uint __unnamed001)

@@ -97,14 +97,10 @@ unsafe partial class WPFTypographySvcImpl : TextSource, IDisposable
   public void ReleaseTextRuns()
   {
     this.ClearTextRuns();
-    // The entries are IntPtr values, so the IDisposable check never matches. Clearing the set only
-    // drops the pointers.
+    // ClearTextRuns destroyed every run, so the unused blocks are only freed here.
     foreach(var ptr in m_unusedRuns)
     {
-      if ((object)ptr is IDisposable)
-      {
-        ((IDisposable)(object)ptr).Dispose();
-      }
+      NativeMethods.Delete(ptr.ToPointer());
     }
     m_unusedRuns.Clear();
   }
@@ -138,6 +134,8 @@ unsafe partial class WPFTypographySvcImpl : TextSource, IDisposable
         pRun = (TextRunImpl *) run.ToPointer();
         break;
       }
+      // ClearTextRuns destroyed the block, so it is constructed again.
+      NativeMethods.ConstructTextRun(pRun, this);
       // The pointer moves from the unused set to the active list. A run is never in both at once.
       System.IntPtr reused = new IntPtr(pRun);
       m_unusedRuns.Remove(reused);

@@ -70,6 +70,14 @@ namespace ManagedWPFTypography
         return TextWrapping.NoWrap;
       }
     }
+    override public unsafe FlowDirection FlowDirection
+    {
+      get
+      {
+        // The direction the host set on the native paragraph.
+        return Module1.GetParagraphDirection(m_nativeProperties);
+      }
+    }
 
     /// <summary>
     /// Only the managed default run properties are released. The native paragraph pointer is left
@@ -240,6 +248,41 @@ namespace ManagedWPFTypography
           //members that might have been consumed.
           base.Dispose(true);
         }
+      }
+    }
+
+    // The rest is read from the run each time, so it follows what the host set.
+    override public unsafe Typeface Typeface
+    {
+      get
+      {
+        string family = new string(Module1.GetStringBuffer((std.NativeString *)((nint) m_nativeProperties + 32)), 0, *(int *)((nint) m_nativeProperties + 48));
+        FontStyle fs = Module1.IsFontItalic(m_nativeProperties) ? FontStyles.Italic : FontStyles.Normal;
+        FontWeight fw = FontWeight.FromOpenTypeWeight(Module1.GetFontWeight(m_nativeProperties));
+        FontStretch fstr = FontStretch.FromOpenTypeStretch(Module1.GetFontStretch(m_nativeProperties));
+        return new Typeface(new FontFamily(family), fs, fw, fstr);
+      }
+    }
+    override public unsafe double FontRenderingEmSize
+    {
+      get
+      {
+        return Module1.GetFontSize(m_nativeProperties);
+      }
+    }
+    override public unsafe double FontHintingEmSize
+    {
+      get
+      {
+        return Module1.GetFontHinting(m_nativeProperties);
+      }
+    }
+    override public unsafe CultureInfo CultureInfo
+    {
+      get
+      {
+        // The run keeps its culture as an LCID.
+        return CultureInfo.GetCultureInfo(Module1.GetCultureId(m_nativeProperties));
       }
     }
 
