@@ -162,7 +162,12 @@ unsafe partial class WPFTypographySvcImpl
   /// </summary>
   unsafe void InternalDispose(bool disposing)
   {
-    ReleaseTextRuns();
+    // The run lists are null when the constructor threw before it made them; the finalizer still
+    // runs then.
+    if (m_activeRuns != null)
+    {
+      ReleaseTextRuns();
+    }
     if (m_paragraphProperties != null)
     {
       Module1.GetParagraphProperties(m_paragraphProperties).Dispose();
