@@ -7,8 +7,8 @@ using ManagedWPFTypography;
 
 unsafe partial class WPFTypographySvcImpl
 {
-  // FormatLine refuses an infinite paragraph width; the paragraph does not wrap (NoWrap), so any
-  // finite width gives one line per paragraph.
+  // FormatLine refuses an infinite paragraph width; the paragraph does not wrap (NoWrap), so the
+  // width itself breaks no line.
   const double ParagraphWidth = 1000000.0;
 
   ~WPFTypographySvcImpl()
