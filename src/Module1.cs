@@ -1768,8 +1768,8 @@ internal unsafe partial class Module1
                 catch (OutOfMemoryException)
                 {
                     // When the large growth runs out of memory, this retries with a smaller
-                    // reallocation before giving up.
-                    IntPtr val5 = new IntPtr(*(int*)__pexit_list_size * 4 + 8);
+                    // reallocation of four more entries (16 bytes) before giving up.
+                    IntPtr val5 = new IntPtr(*(int*)__pexit_list_size * 4 + 16);
                     IntPtr intPtr3 = new IntPtr(ptr2);
                     IntPtr intPtr4 = Marshal.ReAllocHGlobal(intPtr3, val5);
                     // This rebases the end pointer onto the new block by keeping its distance from
