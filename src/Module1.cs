@@ -7,7 +7,7 @@ using System.Security;
 using System.Threading;
 using System.Windows;
 using ManagedWPFTypography;
-using b;
+using CrtImplementationDetails;
 using TextDirection = System.Windows.FlowDirection;
 using FontVariant = System.Windows.FontVariants;
 using FontCapital = System.Windows.FontCapitals;
@@ -18,22 +18,22 @@ internal unsafe partial class Module1
     internal static int UnloadGuard;
 
     [FixedAddressValueType]
-    internal unsafe static b.Progress.State StartupProgress;
+    internal unsafe static Progress.State StartupProgress;
 
     [FixedAddressValueType]
     internal unsafe static bool IsShuttingDown;
 
     [FixedAddressValueType]
-    internal unsafe static b.Progress.State UnloadProgress;
+    internal unsafe static Progress.State UnloadProgress;
 
     [FixedAddressValueType]
     internal static int ProcessAttachCount;
 
     [FixedAddressValueType]
-    internal unsafe static b.Progress.State RegistrationProgress;
+    internal unsafe static Progress.State RegistrationProgress;
 
     [FixedAddressValueType]
-    internal unsafe static b.Progress.State ExitProgress;
+    internal unsafe static Progress.State ExitProgress;
 
     [FixedAddressValueType]
     internal static uint __exit_list_size_app_domain;
@@ -155,7 +155,7 @@ internal unsafe partial class Module1
         }
 
         uint size = (uint)((int)((nint)ptr - (nint)text) >> 1);
-        oo((std.NativeString*)((nint)t + 4), text, size);
+        AssignString((std.NativeString*)((nint)t + 4), text, size);
     }
 
     /// <summary>
@@ -183,7 +183,7 @@ internal unsafe partial class Module1
         }
 
         uint size = (uint)((int)((nint)ptr - (nint)fontFamily) >> 1);
-        oo((std.NativeString*)((nint)t + 32), fontFamily, size);
+        AssignString((std.NativeString*)((nint)t + 32), fontFamily, size);
     }
 
     internal unsafe static void SetFontHinting(TextRunImpl* t, double fontHinting)
@@ -951,7 +951,7 @@ internal unsafe partial class Module1
     /// characters replaces the old one. Text that lies inside the string's own characters is moved
     /// within the buffer and takes no new buffer.
     /// </summary>
-    internal unsafe static void oo(std.NativeString* t, char* text, uint count)
+    internal unsafe static void AssignString(std.NativeString* t, char* text, uint count)
     {
         if (!IsPointerInString(t, text) && (uint)(*(int*)((nint)t + 20)) < count)
         {
@@ -1125,7 +1125,7 @@ internal unsafe partial class Module1
             // does it grow by one.
             if ((int)num == *(int*)((nint)t + 8))
             {
-                pu(t, 1u);
+                GrowGlyphRunList(t, 1u);
             }
 
             source = (GlyphRun**)(num3 * 4 + *(int*)t);
@@ -1134,7 +1134,7 @@ internal unsafe partial class Module1
         {
             if ((int)num == *(int*)((nint)t + 8))
             {
-                pu(t, 1u);
+                GrowGlyphRunList(t, 1u);
             }
 
             source = _Val;
@@ -1155,7 +1155,7 @@ internal unsafe partial class Module1
     /// Grows the storage so that count more entries fit, at least doubling it. The entries move to
     /// the new block and begin, end and capacity end are set on it.
     /// </summary>
-    internal unsafe static void pu(std.GlyphRunList* t, uint count)
+    internal unsafe static void GrowGlyphRunList(std.GlyphRunList* t, uint count)
     {
         uint size = (uint)(*(int*)((nint)t + 4) - *(int*)t) >> 2;
         uint capacity = (uint)(*(int*)((nint)t + 8) - *(int*)t) >> 2;
@@ -1233,7 +1233,7 @@ internal unsafe partial class Module1
 
     internal unsafe static void RegisterAtExitCallback()
     {
-        _atexit_m(&rv);
+        _atexit_m(&MarkShuttingDown);
     }
 
     /// <summary>
@@ -1324,12 +1324,13 @@ internal unsafe partial class Module1
 
     [SecuritySafeCritical]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsNativeShutdownPending()
+    internal static bool NeedsInitialization()
     {
         bool result;
-        // Shutdown counts as pending in either of two cases. In the first, se() holds and iv is
-        // clear. In the second, sf() holds, ix is clear, and native startup has not begun.
-        if ((se() && !iv) || (sf() && !ix && __native_startup_state == __enative_startup_state.__uninitialized))
+        // Initialization is needed in either of two cases. In the first, HasProcessExitList() holds
+        // and IsDefaultDomainInitialized is clear. In the second, HasNativeStartup() holds,
+        // IsNativeStartupDone is clear, and native startup has not begun.
+        if ((HasProcessExitList() && !IsDefaultDomainInitialized) || (HasNativeStartup() && !IsNativeStartupDone && __native_startup_state == __enative_startup_state.__uninitialized))
         {
             result = true;
         }
@@ -1344,7 +1345,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool IsNativeInitialized()
     {
-        return iw;
+        return NativeInitialized;
     }
 
     internal static void ResetProcessAttachCount()
@@ -1364,32 +1365,33 @@ internal unsafe partial class Module1
 
     internal static void ResetRegistrationProgress()
     {
-        RegistrationProgress = b.Progress.State.NotStarted;
+        RegistrationProgress = Progress.State.NotStarted;
     }
 
     internal static void ResetUnloadProgress()
     {
-        UnloadProgress = b.Progress.State.NotStarted;
+        UnloadProgress = Progress.State.NotStarted;
     }
 
     internal static void ResetExitProgress()
     {
-        ExitProgress = b.Progress.State.NotStarted;
+        ExitProgress = Progress.State.NotStarted;
     }
 
     internal static void ResetStartupProgress()
     {
-        StartupProgress = b.Progress.State.NotStarted;
+        StartupProgress = Progress.State.NotStarted;
     }
 
     /// <summary>
-    /// Records the message before calling si(), so a failure in si() can report it.
+    /// Records the message before calling InitializeDefaultDomain(), so a failure in
+    /// InitializeDefaultDomain() can report it.
     /// </summary>
     [SecurityCritical]
     internal unsafe static void HandleAppDomainInitFailure(LanguageSupport* t)
     {
         SetBridgeError((BridgeHandle*)t, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        si();
+        InitializeDefaultDomain();
     }
 
     [SecurityCritical]
@@ -1407,22 +1409,22 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Runs the exit callbacks first, then runs _cexit and resets the startup state only when jb is
-    /// set. jb is cleared afterwards so that this step runs once.
+    /// Runs the exit callbacks first, then runs _cexit and resets the startup state only when
+    /// IsNativeRuntimeStarted is set. That flag is cleared afterwards so that this step runs once.
     /// </summary>
     [SecurityCritical]
     internal unsafe static int OnAppDomainExit(void* cookie)
     {
         _exit_callback();
-        iv = false;
-        if (jb)
+        IsDefaultDomainInitialized = false;
+        if (IsNativeRuntimeStarted)
         {
             _cexit();
             __native_startup_state = __enative_startup_state.__uninitialized;
-            jb = false;
+            IsNativeRuntimeStarted = false;
         }
 
-        ix = false;
+        IsNativeStartupDone = false;
         return 0;
     }
 
@@ -1435,12 +1437,13 @@ internal unsafe partial class Module1
         // through, so repeated unload events run the exit callback once.
         if (ProcessAttachCount != 0 && Interlocked.Exchange(ref UnloadGuard, 1) == 0)
         {
-            // Only the caller that brings iy to 0 runs sz(), after the exit callback.
-            bool flag = Interlocked.Decrement(ref iy) == 0;
+            // Only the caller that brings LoadCount to 0 runs ExitDefaultDomain(), after the exit
+            // callback.
+            bool flag = Interlocked.Decrement(ref LoadCount) == 0;
             RunAppExitCallback();
             if (flag)
             {
-                sz();
+                ExitDefaultDomain();
             }
         }
     }
@@ -1456,11 +1459,11 @@ internal unsafe partial class Module1
     {
         try
         {
-            bool flag = Interlocked.Decrement(ref iy) == 0;
+            bool flag = Interlocked.Decrement(ref LoadCount) == 0;
             RunAppExitCallback();
             if (flag)
             {
-                sz();
+                ExitDefaultDomain();
                 return;
             }
         }
@@ -1489,8 +1492,8 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal unsafe static void InitializeNativeModule(LanguageSupport* t)
     {
-        // flag records whether iy was incremented, so the failure path decrements only what was
-        // counted.
+        // flag records whether LoadCount was incremented, so the failure path decrements only what
+        // was counted.
         bool flag = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
@@ -1505,11 +1508,11 @@ internal unsafe partial class Module1
             }
             finally
             {
-                Interlocked.Increment(ref iy);
+                Interlocked.Increment(ref LoadCount);
                 flag = true;
             }
 
-            sw(t);
+            RunLoadSequence(t);
         }
         catch (Exception ex)
         {
@@ -1583,7 +1586,7 @@ internal unsafe partial class Module1
     internal unsafe static void SetManagedValue(object value)
     {
         ManagedValueHandle = null;
-        tm(value);
+        AllocManagedValueHandle(value);
     }
 
     [SecuritySafeCritical]
@@ -1592,7 +1595,7 @@ internal unsafe partial class Module1
     internal static bool HasManagedValue()
     {
         bool result;
-        if (tn() != null)
+        if (GetManagedValueTarget() != null)
         {
             result = true;
         }
@@ -1622,8 +1625,8 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Dropping to depth 0 calls to(). Each decrement must pair with an earlier increment, or the
-    /// depth goes negative.
+    /// Dropping to depth 0 calls FreeManagedValueHandle(). Each decrement must pair with an earlier
+    /// increment, or the depth goes negative.
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
@@ -1632,7 +1635,7 @@ internal unsafe partial class Module1
         ValueLockDepth--;
         if (ValueLockDepth == 0)
         {
-            to();
+            FreeManagedValueHandle();
         }
     }
 
@@ -1640,14 +1643,14 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal static void EnterValueLock()
     {
-        Monitor.Enter(tn());
+        Monitor.Enter(GetManagedValueTarget());
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     internal static void ExitValueLock()
     {
-        Monitor.Exit(tn());
+        Monitor.Exit(GetManagedValueTarget());
     }
 
     /// <summary>
@@ -1811,9 +1814,9 @@ internal unsafe partial class Module1
             // 128 bytes hold 32 four-byte entries, which matches the capacity of 32 set below. The
             // begin and end pointers start out equal, meaning the list is empty.
             IntPtr intPtr = Marshal.AllocHGlobal(128);
-            jg = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            jh = jg;
-            jf = 32u;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32u;
             result = 1;
         }
 

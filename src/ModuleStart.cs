@@ -10,7 +10,7 @@ internal enum __enative_startup_state
     __uninitialized
 }
 
-namespace b
+namespace CrtImplementationDetails
 {
     internal class Progress
     {
@@ -112,53 +112,52 @@ internal unsafe partial class Module1
     [FixedAddressValueType]
     internal static __enative_startup_state __native_startup_state;
 
-    // iv: the process-wide exit list is set up. jb: the native C runtime was started, which this
-    // module never does.
+    // IsDefaultDomainInitialized: the process-wide exit list is set up. IsNativeRuntimeStarted: the
+    // native C runtime was started, which this module never does.
     [FixedAddressValueType]
-    internal static bool iv;
+    internal static bool IsDefaultDomainInitialized;
 
     [FixedAddressValueType]
-    internal static bool ix;
+    internal static bool IsNativeStartupDone;
 
     [FixedAddressValueType]
-    internal static bool iw;
+    internal static bool NativeInitialized;
 
     [FixedAddressValueType]
-    internal static bool jb;
+    internal static bool IsNativeRuntimeStarted;
 
-    // The load count.
     [FixedAddressValueType]
-    internal static int iy;
+    internal static int LoadCount;
 
     // Size, begin and end of the process-wide exit list, as _initatexit_m sets them.
     [FixedAddressValueType]
-    internal static uint jf;
+    internal static uint __exit_list_size;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* jg;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
 
     [FixedAddressValueType]
-    internal unsafe static delegate*<void>* jh;
+    internal unsafe static delegate*<void>* __onexitend_m;
 
     [SecurityCritical]
     internal unsafe static int _atexit_m(delegate*<void> func)
     {
-        fixed (uint* size = &jf)
-        fixed (delegate*<void>** end = &jh)
-        fixed (delegate*<void>** begin = &jg)
+        fixed (uint* size = &__exit_list_size)
+        fixed (delegate*<void>** end = &__onexitend_m)
+        fixed (delegate*<void>** begin = &__onexitbegin_m)
         {
             return _atexit_helper(func, size, end, begin);
         }
     }
 
     [SecurityCritical]
-    internal unsafe static void tm(object value)
+    internal unsafe static void AllocManagedValueHandle(object value)
     {
         ManagedValueHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     [SecuritySafeCritical]
-    internal unsafe static object tn()
+    internal unsafe static object GetManagedValueTarget()
     {
         if (ManagedValueHandle == null)
         {
@@ -169,7 +168,7 @@ internal unsafe partial class Module1
     }
 
     [SecurityCritical]
-    internal unsafe static void to()
+    internal unsafe static void FreeManagedValueHandle()
     {
         if (ManagedValueHandle != null)
         {
@@ -179,13 +178,13 @@ internal unsafe partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool se()
+    internal unsafe static bool HasProcessExitList()
     {
-        return jg != null;
+        return __onexitbegin_m != null;
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool sf()
+    internal static bool HasNativeStartup()
     {
         return !ShouldSkipNativeStartup();
     }
@@ -194,11 +193,11 @@ internal unsafe partial class Module1
     /// The default domain's setup: both exit lists, then the process counts as attached.
     /// </summary>
     [SecurityCritical]
-    internal static void si()
+    internal static void InitializeDefaultDomain()
     {
         _initatexit_m();
         _initatexit_app_domain();
-        iv = true;
+        IsDefaultDomainInitialized = true;
         Interlocked.Increment(ref ProcessAttachCount);
     }
 
@@ -207,7 +206,7 @@ internal unsafe partial class Module1
     /// first, so a failure reports the stage it happened in.
     /// </summary>
     [SecurityCritical]
-    internal unsafe static void sw(LanguageSupport* t)
+    internal unsafe static void RunLoadSequence(LanguageSupport* t)
     {
         ResetProcessAttachCount();
         ResetUnloadGuard();
@@ -221,7 +220,7 @@ internal unsafe partial class Module1
         HandleUnloadRegistrationFailure(t);
     }
 
-    internal static void rv()
+    internal static void MarkShuttingDown()
     {
         IsShuttingDown = true;
     }
@@ -239,8 +238,8 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal unsafe static void _exit_callback()
     {
-        fixed (delegate*<void>** begin = &jg)
-        fixed (delegate*<void>** end = &jh)
+        fixed (delegate*<void>** begin = &__onexitbegin_m)
+        fixed (delegate*<void>** end = &__onexitend_m)
         {
             RunExitList(begin, end);
         }
@@ -276,7 +275,7 @@ internal unsafe partial class Module1
     /// Runs when the last load is gone: the default domain's exit.
     /// </summary>
     [SecurityCritical]
-    internal unsafe static void sz()
+    internal unsafe static void ExitDefaultDomain()
     {
         OnAppDomainExit(null);
     }
