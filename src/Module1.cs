@@ -8,9 +8,6 @@ using System.Threading;
 using System.Windows;
 using ManagedWPFTypography;
 using CrtImplementationDetails;
-using TextDirection = System.Windows.FlowDirection;
-using FontVariant = System.Windows.FontVariants;
-using FontCapital = System.Windows.FontCapitals;
 
 internal unsafe partial class Module1
 {
@@ -115,7 +112,7 @@ internal unsafe partial class Module1
     /// Writes only when the value differs, so setting the same direction again leaves the field
     /// untouched.
     /// </summary>
-    internal unsafe static void SetParagraphDirection(ParagraphPropertiesImpl* t, TextDirection direction)
+    internal unsafe static void SetParagraphDirection(ParagraphPropertiesImpl* t, FlowDirection direction)
     {
         if (*(int*)((nint)t + 12) != (int)direction)
         {
@@ -123,9 +120,9 @@ internal unsafe partial class Module1
         }
     }
 
-    internal unsafe static TextDirection GetParagraphDirection(ParagraphPropertiesImpl* t)
+    internal unsafe static FlowDirection GetParagraphDirection(ParagraphPropertiesImpl* t)
     {
-        return (TextDirection)(*(int*)((nint)t + 12));
+        return (FlowDirection)(*(int*)((nint)t + 12));
     }
 
     /// <summary>
@@ -625,24 +622,24 @@ internal unsafe partial class Module1
         return *(sbyte*)((nint)t + 131) != 0;
     }
 
-    internal unsafe static void SetFontVariant(TextRunImpl* t, FontVariant variant)
+    internal unsafe static void SetFontVariant(TextRunImpl* t, FontVariants variant)
     {
         *(int*)((nint)t + 132) = (int)variant;
     }
 
-    internal unsafe static FontVariant GetFontVariant(TextRunImpl* t)
+    internal unsafe static FontVariants GetFontVariant(TextRunImpl* t)
     {
-        return (FontVariant)(*(int*)((nint)t + 132));
+        return (FontVariants)(*(int*)((nint)t + 132));
     }
 
-    internal unsafe static void SetFontCapital(TextRunImpl* t, FontCapital capitals)
+    internal unsafe static void SetFontCapital(TextRunImpl* t, FontCapitals capitals)
     {
         *(int*)((nint)t + 136) = (int)capitals;
     }
 
-    internal unsafe static FontCapital GetFontCapital(TextRunImpl* t)
+    internal unsafe static FontCapitals GetFontCapital(TextRunImpl* t)
     {
-        return (FontCapital)(*(int*)((nint)t + 136));
+        return (FontCapitals)(*(int*)((nint)t + 136));
     }
 
     internal unsafe static void SetFontFraction(TextRunImpl* t, FontFraction fraction)
