@@ -1114,7 +1114,7 @@ internal unsafe partial class Module1
         }
 
         GlyphRun** source;
-        if ((byte)num2 != 0)
+        if (num2 != 0)
         {
             // The value lives inside the list, so find it again after a possible reallocation.
             nint num3 = (nint)_Val - *(int*)t >> 2;
@@ -1240,47 +1240,17 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool ShouldSkipNativeStartup()
     {
-        bool result;
         if ((uint)__native_dllmain_reason == uint.MaxValue)
         {
-            result = false;
-        }
-        else
-        {
-            result = true;
+            return true;
         }
 
-        if (!result)
+        if ((uint)__native_vcclrit_reason != uint.MaxValue)
         {
             return true;
         }
 
-        bool result2;
-        if ((uint)__native_vcclrit_reason == uint.MaxValue)
-        {
-            result2 = false;
-        }
-        else
-        {
-            result2 = true;
-        }
-
-        if (result2)
-        {
-            return true;
-        }
-
-        bool result3;
-        if (__native_dllmain_reason == 1 || __native_dllmain_reason == 0)
-        {
-            result3 = false;
-        }
-        else
-        {
-            result3 = true;
-        }
-
-        return result3;
+        return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
     }
 
     internal static void ThrowNestedLoadFailure(Exception innerException, Exception nestedException)
@@ -1308,8 +1278,7 @@ internal unsafe partial class Module1
     {
         // Rebuilds the Guid from the native layout: a 4-byte field, two 2-byte fields, then 8
         // single bytes.
-        Guid result = new Guid(*(uint*)guid, *(ushort*)((nint)guid + 4), *(ushort*)((nint)guid + 6), *(byte*)((nint)guid + 8), *(byte*)((nint)guid + 9), *(byte*)((nint)guid + 10), *(byte*)((nint)guid + 11), *(byte*)((nint)guid + 12), *(byte*)((nint)guid + 13), *(byte*)((nint)guid + 14), *(byte*)((nint)guid + 15));
-        return result;
+        return new Guid(*(uint*)guid, *(ushort*)((nint)guid + 4), *(ushort*)((nint)guid + 6), *(byte*)((nint)guid + 8), *(byte*)((nint)guid + 9), *(byte*)((nint)guid + 10), *(byte*)((nint)guid + 11), *(byte*)((nint)guid + 12), *(byte*)((nint)guid + 13), *(byte*)((nint)guid + 14), *(byte*)((nint)guid + 15));
     }
 
     [SecuritySafeCritical]
@@ -1323,20 +1292,10 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        bool result;
         // Initialization is needed in either of two cases. In the first, HasProcessExitList() holds
         // and IsDefaultDomainInitialized is clear. In the second, HasNativeStartup() holds,
         // IsNativeStartupDone is clear, and native startup has not begun.
-        if ((HasProcessExitList() && !IsDefaultDomainInitialized) || (HasNativeStartup() && !IsNativeStartupDone && __native_startup_state == __enative_startup_state.__uninitialized))
-        {
-            result = true;
-        }
-        else
-        {
-            result = false;
-        }
-
-        return result;
+        return (HasProcessExitList() && !IsDefaultDomainInitialized) || (HasNativeStartup() && !IsNativeStartupDone && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1591,17 +1550,7 @@ internal unsafe partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasManagedValue()
     {
-        bool result;
-        if (GetManagedValueTarget() != null)
-        {
-            result = true;
-        }
-        else
-        {
-            result = false;
-        }
-
-        return result;
+        return GetManagedValueTarget() != null;
     }
 
     /// <summary>
@@ -1708,8 +1657,7 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal unsafe static int _atexit_helper(delegate*<void> func, uint* __pexit_list_size, delegate*<void>** __ponexitend_e, delegate*<void>** __ponexitbegin_e)
     {
-        bool valueToExchange = true;
-        if (func == null || TryEnterValueLock() != valueToExchange)
+        if (func == null || !TryEnterValueLock())
         {
             return -1;
         }
@@ -1804,9 +1752,8 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal unsafe static int _initatexit_m()
     {
-        bool valueToExchange = true;
         int result = 0;
-        if (BeginValueLockScope() == valueToExchange)
+        if (BeginValueLockScope())
         {
             // 128 bytes hold 32 four-byte entries, which matches the capacity of 32 set below. The
             // begin and end pointers start out equal, meaning the list is empty.
@@ -1824,8 +1771,7 @@ internal unsafe partial class Module1
     [SecurityCritical]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool valueToExchange = true;
-        if (BeginValueLockScope() == valueToExchange)
+        if (BeginValueLockScope())
         {
             // This is the same 128-byte, 32-entry layout as the list above, but this one belongs
             // to the app-domain exit list. It returns 1 even when the lock scope yields no value.
