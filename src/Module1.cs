@@ -66,41 +66,41 @@ internal unsafe partial class Module1
     public static unsafe extern void* EncodePointer([In] void* Ptr);
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe void* @new([In] uint p0)
+    internal static unsafe void* @new(uint size)
     {
-        return Marshal.AllocHGlobal(new IntPtr(p0)).ToPointer();
+        return Marshal.AllocHGlobal(new IntPtr(size)).ToPointer();
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe void* memmove([Out] void* p0, [In] void* p1, [In] uint p2)
+    internal static unsafe void* memmove(void* destination, void* source, uint count)
     {
         // Buffer.MemoryCopy copies overlapping ranges correctly, as memmove must.
-        Buffer.MemoryCopy(p1, p0, p2, p2);
-        return p0;
+        Buffer.MemoryCopy(source, destination, count, count);
+        return destination;
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe void FreeArray([In] void* p0)
+    internal static unsafe void FreeArray(void* block)
     {
-        Marshal.FreeHGlobal(new IntPtr(p0));
+        Marshal.FreeHGlobal(new IntPtr(block));
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe void delete([Out] void* p0)
+    internal static unsafe void delete(void* block)
     {
-        Marshal.FreeHGlobal(new IntPtr(p0));
+        Marshal.FreeHGlobal(new IntPtr(block));
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe void OrphanAll([In][Out] std._Container_base0* p0)
+    internal static unsafe void OrphanAll(std._Container_base0* container)
     {
         // The glyph-run list tracks no iterators, so there is nothing to detach.
     }
 
     [SuppressUnmanagedCodeSecurity]
-    internal static unsafe void* AllocateArray([In] uint p0)
+    internal static unsafe void* AllocateArray(uint size)
     {
-        return Marshal.AllocHGlobal(new IntPtr(p0)).ToPointer();
+        return Marshal.AllocHGlobal(new IntPtr(size)).ToPointer();
     }
 
     [DllImport("msvcrt", EntryPoint = "_cexit", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
@@ -1170,7 +1170,7 @@ internal unsafe partial class Module1
         *(int*)((nint)t + 8) = (int)ptr + (int)(newCapacity * 4);
     }
 
-    internal unsafe static void DeallocateGlyphRuns(std.NativeCopyTraits* t, GlyphRun** _Ptr, uint __unnamed001)
+    internal unsafe static void DeallocateGlyphRuns(std.NativeCopyTraits* t, GlyphRun** _Ptr, uint capacity)
     {
         delete((void*)_Ptr);
     }
