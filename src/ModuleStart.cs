@@ -112,8 +112,8 @@ internal unsafe partial class Module1
     [FixedAddressValueType]
     internal static __enative_startup_state __native_startup_state;
 
-    // IsDefaultDomainInitialized: the process-wide exit list is set up. IsNativeRuntimeStarted: the
-    // native C runtime was started, which this module never does.
+    // IsDefaultDomainInitialized: the default domain's setup, the process-wide exit list with it, is
+    // done. IsNativeRuntimeStarted: the native C runtime was started, which this module never does.
     [FixedAddressValueType]
     internal static bool IsDefaultDomainInitialized;
 
